@@ -1,0 +1,6 @@
+using System.Data.SqlClient;
+using System.Data.OleDb;
+
+namespace SQLDataReader
+{
+}
