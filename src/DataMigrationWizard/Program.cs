@@ -1,6 +1,7 @@
 /*
  * Reads command-line switches into migration settings and, when the silent switch is given, builds
- * a DataMigrationEngine for the chosen source type and hands it the script file name. Switches
+ * a DataMigrationEngine for the chosen source type, hands it the script file name and runs the
+ * migration, writing its messages and progress to the console. Switches
  * begin with '-' or '/' and match without regard to case, and those taking a value read the next
  * argument. When the console switch is set, the program waits for input once it gets past parsing
  * and the silent check.
@@ -24,9 +25,8 @@ namespace DataMigrationWizard
       MigrationType type = MigrationType.VistaDB;
       bool silent = false;     
       bool unicode = false;
-      // Starts true and the overwrite switch only sets it true again, so the engine always
-      // receives false for its append argument.
-      bool overwrite = true;
+      // Without the overwrite switch the engine appends to an existing destination file.
+      bool overwrite = false;
       bool removeOleHeaders = false;
       string sourceFile = String.Empty;
       string script = String.Empty;
@@ -39,10 +39,8 @@ namespace DataMigrationWizard
       // ---------- ПАРСИНГ ПАРАМЕТРОВ ------------------------- //
       try
       {
-        // A switch that takes a value reads args[i + 1] without advancing i, so the value is
-        // visited on the next pass and skipped only because it does not start with '-' or '/'; a
-        // value beginning with '/' is itself parsed as an unknown switch, which shows help and
-        // ends Main.
+        // A switch that takes a value reads args[++i], so the value is never parsed as a switch,
+        // even when it begins with '/' or '-'.
         for (int i = 0, n = args.Length; i < n; i++)
         {
           string arg = args[i];
@@ -56,34 +54,34 @@ namespace DataMigrationWizard
                 case "type":
                   // The number is cast straight to MigrationType; a value matching none of the
                   // engine cases below leaves migrator null.
-                  type = (MigrationType)(int.Parse(args[i + 1]));
+                  type = (MigrationType)(int.Parse(args[++i]));
                   break;
                 case "cypher":
-                  cypher = int.Parse(args[i + 1]);
+                  cypher = int.Parse(args[++i]);
                   break;
                 case "constr":
-                  connStr = args[i + 1];
+                  connStr = args[++i];
                   break;
                 case "silent":
                   silent = true;
                   break;
                 case "source":
-                  sourceFile = args[i + 1];
+                  sourceFile = args[++i];
                   break;
                 case "destination":
-                  destFile = args[i + 1];
+                  destFile = args[++i];
                   break;
                 case "sourcepwd":
-                  sourcePwd = args[i + 1];
+                  sourcePwd = args[++i];
                   break;
                 case "destpwd":
-                  destPwd = args[i + 1];
+                  destPwd = args[++i];
                   break;
                 case "console":
                   showConsole = true;
                   break; 
                 case "script":
-                  script = args[i + 1];
+                  script = args[++i];
                   break;
                 case "unicode":
                   unicode = true;
@@ -95,7 +93,7 @@ namespace DataMigrationWizard
                   removeOleHeaders = true;
                   break;
                 case "codepage":
-                  codePage = int.Parse(args[i + 1]);
+                  codePage = int.Parse(args[++i]);
                   break;
                 default:
                   ShowHelp();
@@ -147,6 +145,8 @@ namespace DataMigrationWizard
         }
         // ---------- ЗАГРУЗКА СХЕМЫ И СЦЕНАРИЯ -------- //
         migrator.ScriptFile = script;
+        migrator.LoadDatabaseStructure(null);
+        migrator.GenerateDestinationDatabase(AddMessage, ProgressBar, ProgressStatus);
       }
       finally
       {
@@ -160,18 +160,36 @@ namespace DataMigrationWizard
 
     private static void ShowHelp()
     {      
+      Console.WriteLine("Usage: DataMigrationWizard -silent [-type N] -source FILE -destination FILE [switches]");
+      Console.WriteLine("  -silent             run the migration (without it nothing is done)");
+      Console.WriteLine("  -type N             0 VistaDB (default), 1 SQL, 2 Access, 3 SQL Server CE; the engine reads the source as SQL Server CE");
+      Console.WriteLine("  -source FILE        source database file");
+      Console.WriteLine("  -sourcepwd PWD      source password");
+      Console.WriteLine("  -destination FILE   destination VistaDB file");
+      Console.WriteLine("  -destpwd PWD        destination password");
+      Console.WriteLine("  -overwrite          re-create the destination instead of adding to it");
+      Console.WriteLine("  -unicode            make Char, VarChar and Text columns NChar, NVarChar and NText");
+      Console.WriteLine("  -codepage N         code page of non-Unicode columns");
+      Console.WriteLine("  -script FILE        script file applied to the destination structure");
+      Console.WriteLine("  -constr STRING      connection string of a SQL or Access source");
+      Console.WriteLine("  -oleheaders         remove OLE headers from bitmaps of a SQL or Access source");
+      Console.WriteLine("  -cypher N           cypher of a VistaDB source");
+      Console.WriteLine("  -console            wait for a key at the end");
     }
 
     private static void AddMessage(string s)
     {
+      Console.WriteLine(s);
     }
 
     private static void ProgressBar(int percents)
     {
+      Console.WriteLine(percents + "%");
     }
 
     private static void ProgressStatus(string s)
     {
+      Console.WriteLine(s);
     }
 
   }
