@@ -275,9 +275,9 @@ namespace SQLDataReader
 						object maxVal = comm.ExecuteScalar();
 						
 						// An empty table yields DBNull, counted as 0, so a step of 1 gives 1; a
-						// MAX of 41 with a step of 1 gives 42.
+						// MAX of 41 with a step of 1 gives 42, and a MIN of 95 with a step of -5 gives 90.
 						int curVal = (maxVal.GetType() == typeof(DBNull)) ? 0 : Convert.ToInt32(maxVal);
-						autoval = (incr > 0) ? (curVal + incr).ToString() : (curVal - incr).ToString();
+						autoval = (curVal + incr).ToString();
 					}
 					
 					// get column caption

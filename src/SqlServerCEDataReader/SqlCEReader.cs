@@ -196,9 +196,10 @@ namespace SqlServerCEDataReader
 
                     object scanValue = command.ExecuteScalar();
                     // An empty table returns DBNull, which is taken as 0. Example with step 1: a
-                    // MAX of 41 gives next value 42, and no rows give 0 + 1 = 1.
+                    // MAX of 41 gives next value 42, and no rows give 0 + 1 = 1; with step -5 a
+                    // MIN of 95 gives 90.
                     int nextAvailableValue = (scanValue.GetType() == typeof(DBNull)) ? 0 : Convert.ToInt32(scanValue);
-                    nextValue = ((step > 0) ? (nextAvailableValue + step) : (nextAvailableValue - step)).ToString();
+                    nextValue = (nextAvailableValue + step).ToString();
                 }
 
                 object dbDesc = row["DESCRIPTION"];

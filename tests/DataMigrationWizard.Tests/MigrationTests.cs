@@ -105,6 +105,16 @@ namespace DataMigrationWizard.Tests
         }
 
         [Fact]
+        public void DescendingIdentityContinuesBelowTheSmallestValue()
+        {
+            Execute(this.source, "CREATE TABLE Countdown (Id int IDENTITY(100,-5) NOT NULL); INSERT INTO Countdown VALUES (100), (95)");
+
+            this.Migrate();
+
+            Assert.Contains("\"Id\" Int IDENTITY(90, -5) NOT NULL", (string)Scalar(this.destination, "SELECT sql FROM sqlite_master WHERE name = 'Countdown'"));
+        }
+
+        [Fact]
         public void UnicodeTurnsVarCharIntoNVarCharAndConsoleWaitsForAKey()
         {
             TextReader keyboard = Console.In;
