@@ -99,11 +99,11 @@ namespace SQLDataReader
 				byte[] testBlob = new byte[512];
 				System.Array.Copy(blob,offsetMain,testBlob,0,512);
 
-				string str = System.Text.Encoding.Default.GetString(testBlob);
+				// Latin1 gives one character per byte, so the character index is the byte offset:
+				// everything before the BM is dropped and the rest is returned.
+				string str = System.Text.Encoding.Latin1.GetString(testBlob);
 				if (str.IndexOf("PBrush") <0)
 					return blob;
-				// The character index is used as a byte offset, so everything before the BM is
-				// dropped and the rest is returned.
 				int index = str.IndexOf("BM");
 				if (index > 0)
 				{

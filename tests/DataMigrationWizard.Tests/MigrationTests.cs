@@ -184,6 +184,8 @@ namespace DataMigrationWizard.Tests
             ole[4] = 20;
             "PBrush"u8.CopyTo(ole.AsSpan(30));
             "BM"u8.CopyTo(ole.AsSpan(60));
+            ole[58] = 0xC3;
+            ole[59] = 0xA9;
             byte[] plain = new byte[600];
             "Paint"u8.CopyTo(plain.AsSpan(30));
             Execute(this.source, "UPDATE Customers SET Photo = $p0 WHERE Id = 2; UPDATE Customers SET Photo = $p1 WHERE Id = 3", ole, plain);
