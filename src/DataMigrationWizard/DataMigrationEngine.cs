@@ -139,9 +139,9 @@ namespace DataMigrationWizard
       // and DestDBLcid beforehand, since both are read here.
       this.callBack = callBack;
       // ---------- ОПРЕДЕЛЯЕМ ТИП ЗАГРУЗЧИКА, ЕСЛИ НУЖНО --------------- //
-      this.migrationType = MigrationType.SqlServerCe;
-      // migrationType is forced to SqlServerCe just above, so only the first case creates a
-      // reader; the other cases would leave dbReader null.
+      // A SQL source keeps its type and gets the SQL Server reader; VistaDB and Access sources,
+      // which have no reader of their own, are read as SQL Server CE.
+      if (this.migrationType != MigrationType.SQL) this.migrationType = MigrationType.SqlServerCe;
       switch (this.migrationType)
       {
         case MigrationType.SqlServerCe:          
@@ -150,24 +150,30 @@ namespace DataMigrationWizard
         case MigrationType.VistaDB:
           break;
         case MigrationType.SQL:
+          this.dbReader = new SQLDataReader.SQLReader(this.sourceDbConnectionString, this.removeOleHeaders, this.callBack);
           break;
         case MigrationType.Access:
           break;
       }
-      // ---------- ЗАПУСК ЗАГРУЗЧИКА СТРУКТУРЫ -------------------- //
-      this.sourceDbStructure = this.dbReader.GetDatabaseStructure();      
-      // ---------- УСТАНАВЛИВАЕМ ПАРАМЕТРЫ ЧИТАТЕЛЯ -------- //
-      this.destDbStructure = this.sourceDbStructure.Convert((int)this.migrationType, this.destDbLcid);
-      // ---------- ЗАГРУЗКА СХЕМЫ И СЦЕНАРИЯ -------- //
-      if (!String.IsNullOrEmpty(this.scriptFileName))
+      try
       {
-        // Loaded after Convert and into the destination structure only; the source structure stays
-        // as read.
-        this.destDbStructure.Load(this.scriptFileName);
+        // ---------- ЗАПУСК ЗАГРУЗЧИКА СТРУКТУРЫ -------------------- //
+        this.sourceDbStructure = this.dbReader.GetDatabaseStructure();      
+        // ---------- УСТАНАВЛИВАЕМ ПАРАМЕТРЫ ЧИТАТЕЛЯ -------- //
+        this.destDbStructure = this.sourceDbStructure.Convert((int)this.migrationType, this.destDbLcid);
+        // ---------- ЗАГРУЗКА СХЕМЫ И СЦЕНАРИЯ -------- //
+        if (!String.IsNullOrEmpty(this.scriptFileName))
+        {
+          // Loaded after Convert and into the destination structure only; the source structure stays
+          // as read.
+          this.destDbStructure.Load(this.scriptFileName);
+        }
       }
-
-      // ---------- ЗАКРЫВАЕМ ЧИТАТЕЛЬ ----------------- //
-      this.dbReader.CloseDatabase();
+      finally
+      {
+        // ---------- ЗАКРЫВАЕМ ЧИТАТЕЛЬ ----------------- //
+        this.dbReader.CloseDatabase();
+      }
     }
     #endregion   
     
@@ -199,9 +205,9 @@ namespace DataMigrationWizard
       // ---------- ОПРЕДЕЛЯЕМ ТИП ЗАГРУЗЧИКА, ЕСЛИ НУЖНО --------------- //
       callBack = null;
       IMigrationDatabaseReader dbReader = null;
-      // As in LoadDatabaseStructure, the type is forced, so only the SQL Server CE reader is
-      // created.
-      this.migrationType = MigrationType.SqlServerCe;
+      // As in LoadDatabaseStructure, only a SQL source keeps its type; the others are read as
+      // SQL Server CE.
+      if (this.migrationType != MigrationType.SQL) this.migrationType = MigrationType.SqlServerCe;
       switch (this.migrationType)
       {
         case MigrationType.SqlServerCe:          
@@ -210,6 +216,7 @@ namespace DataMigrationWizard
         case MigrationType.VistaDB:          
           break;
         case MigrationType.SQL: 
+          dbReader = new SQLDataReader.SQLReader(this.sourceDbConnectionString, this.removeOleHeaders, this.callBack);
           break;
         case MigrationType.Access:
           break;
@@ -220,9 +227,8 @@ namespace DataMigrationWizard
       // open, the finally always closes it.
       try
       {
-        // Sums the rows of every source table to get the base for percentages; source tables are
-        // looked up by plain name here because the type is never SQL, while AddRows uses
-        // FullSQLName for SQL Server CE.
+        // Sums the rows of every source table to get the base for percentages; SQL tables are
+        // counted by FullSQLName, the others by plain name, which is the same for SQL Server CE.
         for (int i = 0, n = this.destDbStructure.TableCount; i < n; i++)
         {          
           string fullSqlName = String.Empty;
@@ -326,11 +332,13 @@ namespace DataMigrationWizard
           }
         }
       }
-      catch (Exception)
+      catch (Exception exc)
       {
-        // Any exception outside the per-table catches ends here with only a status line, and
-        // 'Migration finished' still follows.
+        // Any exception outside the per-table catches ends here: its message is reported and
+        // 'Migration finished' does not follow.
         progressStatus("Migration failed.");
+        addMessage(exc.Message);
+        return;
       }
       finally
       {
@@ -403,16 +411,17 @@ namespace DataMigrationWizard
           }
         }
       }
-      catch (Exception)
+      catch (Exception exc)
       {        
+        addMessage(exc.Message);
       }
       finally
       {
         // ---------- ОСВОБОЖДАЕМ РЕСУРСЫ ------------ //
         sourceTable.Close();
       }
-      // Any exception ends the copy for this table; the count returned is the rows posted before
-      // it, and the source table is still closed.
+      // Any exception ends the copy for this table and is reported; the count returned is the rows
+      // posted before it, and the source table is still closed.
       return result;
     }
 
@@ -665,8 +674,8 @@ namespace DataMigrationWizard
           using (VistaDB.Provider.VistaDBCommand cmd = new VistaDB.Provider.VistaDBCommand(string.Empty, conn))
           {
             conn.Open();
-            // Starts true, so with no checked views the summary is 'Views not created.'
-            bool hasRrrors = true;
+            // With no checked view created the summary is 'Views not created.'
+            bool hasRrrors = false;
             bool hasSuccess = false;
             for (int i = 0; i < views.Count; i++)
             {
@@ -681,20 +690,19 @@ namespace DataMigrationWizard
                   cmd.CommandText = "set check view off; " + view.SqlState;
                   cmd.ExecuteNonQuery();
                   hasSuccess = true;
-                  hasRrrors = false;
                   addMessage("View " + view.Name + " created successfully");
                   addMessage(String.Empty);
                 }
                 catch (VistaDB.Diagnostic.VistaDBException exc)
                 {
                   // Only VistaDBException is reported per view; other exceptions, including a
-                  // failed open, leave through the empty outer catch with no message.
+                  // failed open, end the view step and are reported by the outer catch.
                   addMessage(exc.Message);
                   hasRrrors = true;
                 }
               }
             }
-            if (hasRrrors)
+            if (hasRrrors || !hasSuccess)
             {
               if (hasSuccess)
               {
@@ -712,8 +720,9 @@ namespace DataMigrationWizard
           }
         }
       }
-      catch
+      catch (Exception exc)
       {
+        addMessage(exc.Message);
       }
     }
 

@@ -105,9 +105,10 @@ namespace DataMigrationWizard
       }
       catch
       {
-        // A missing value after the last switch or a non-numeric number lands here; help is shown
-        // but Main continues with whatever was parsed before the failure.
+        // A missing value after the last switch or a non-numeric number lands here; as with an
+        // unknown switch, help is shown and Main ends.
         ShowHelp();
+        return;
       }
       // Without the silent switch Main stops here, so the engine is only built in silent mode.
       if (!silent)
@@ -162,7 +163,7 @@ namespace DataMigrationWizard
     {      
       Console.WriteLine("Usage: DataMigrationWizard -silent [-type N] -source FILE -destination FILE [switches]");
       Console.WriteLine("  -silent             run the migration (without it nothing is done)");
-      Console.WriteLine("  -type N             0 VistaDB (default), 1 SQL, 2 Access, 3 SQL Server CE; the engine reads the source as SQL Server CE");
+      Console.WriteLine("  -type N             0 VistaDB (default), 1 SQL, 2 Access, 3 SQL Server CE; the engine reads VistaDB and Access sources as SQL Server CE");
       Console.WriteLine("  -source FILE        source database file");
       Console.WriteLine("  -sourcepwd PWD      source password");
       Console.WriteLine("  -destination FILE   destination VistaDB file");

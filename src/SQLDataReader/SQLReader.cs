@@ -60,6 +60,7 @@ namespace SQLDataReader
 
 		public void CloseDatabase()
 		{
+			conn.Close();
 		}
         #endregion
 
@@ -274,10 +275,9 @@ namespace SQLDataReader
 						// if row has no data might return DBNull so we have to handle it
 						object maxVal = comm.ExecuteScalar();
 						
-						// An empty table yields DBNull, counted as 0, so a step of 1 gives 1; a
-						// MAX of 41 with a step of 1 gives 42, and a MIN of 95 with a step of -5 gives 90.
-						int curVal = (maxVal.GetType() == typeof(DBNull)) ? 0 : Convert.ToInt32(maxVal);
-						autoval = (curVal + incr).ToString();
+						// An empty table yields DBNull and starts at the seed; a MAX of 41 with a
+						// step of 1 gives 42, and a MIN of 95 with a step of -5 gives 90.
+						autoval = (maxVal.GetType() == typeof(DBNull)) ? Convert.ToInt32(row["COL_SEED"]).ToString() : (Convert.ToInt32(maxVal) + incr).ToString();
 					}
 					
 					// get column caption
@@ -515,7 +515,7 @@ namespace SQLDataReader
 				finally
 				{
 					// Each reader is closed before the next command runs on the shared connection.
-					dataReader.Close();
+					if (dataReader != null) dataReader.Close();
 					if (callBack != null) callBack(QueryTimePart,"Loaing views information...");
 				}                
 
@@ -530,7 +530,10 @@ namespace SQLDataReader
 					while (dataReader.Read())
 					{
 						// The columns of INFORMATION_SCHEMA.VIEWS are read by ordinal as schema,
-						// name and definition, and each view is stored as schema.view.
+						// name and definition, and each view is stored as schema.view. An encrypted
+						// or overlong view has a NULL definition and cannot be created, so it is left out.
+						if (dataReader.IsDBNull(3))
+							continue;
 						view_name = dataReader.GetString(2);
 						owner_name = dataReader.GetString(1);
 						view_def = dataReader.GetString(3);

@@ -92,9 +92,9 @@ namespace SQLDataReader
 				System.Array.Copy(blob,checkBlob,19);
 				byte[] offsetBlob = new byte[4];
 				System.Array.Copy(blob,4,offsetBlob,0,4);
-				// The window start is the four bytes at offset 4 combined with bitwise OR, plus
-				// one; bytes 20, 0, 0, 0 give 21.
-				int	  offsetMain = (offsetBlob[0] | offsetBlob[1] | offsetBlob[2] | offsetBlob[3]) + 1;
+				// The window start is the little-endian integer at offset 4, plus one; bytes 20, 0,
+				// 0, 0 give 21.
+				int	  offsetMain = (offsetBlob[0] | offsetBlob[1] << 8 | offsetBlob[2] << 16 | offsetBlob[3] << 24) + 1;
 				
 				byte[] testBlob = new byte[512];
 				System.Array.Copy(blob,offsetMain,testBlob,0,512);
@@ -102,9 +102,9 @@ namespace SQLDataReader
 				// Latin1 gives one character per byte, so the character index is the byte offset:
 				// everything before the BM is dropped and the rest is returned.
 				string str = System.Text.Encoding.Latin1.GetString(testBlob);
-				if (str.IndexOf("PBrush") <0)
+				if (str.IndexOf("PBrush", StringComparison.Ordinal) <0)
 					return blob;
-				int index = str.IndexOf("BM");
+				int index = str.IndexOf("BM", StringComparison.Ordinal);
 				if (index > 0)
 				{
 					// we have an ole image header

@@ -102,18 +102,18 @@ namespace SqlServerCEDataReader
                 }
                 finally
                 {
-                    reader.Close();
+                    if (reader != null)
+                        reader.Close();
                 }
 
                 for (int i = 0, j = tableList.Count; i < j; i++)
                 {
                     string currentTable = tableList[i].ToString();
 
-                    // Integer division happens before the multiply: with 3 tables the step is 100
-                    // / 3 = 33, giving 33, 66 and 99. With zero tables the loop never runs, so j
-                    // is never zero here.
+                    // The multiply happens before the integer division: with 3 tables this gives 33,
+                    // 66 and 100. With zero tables the loop never runs, so j is never zero here.
                     if (callBack != null)
-                        callBack(100 / j * (i + 1), String.Format("Loading schema of table {0}", currentTable));
+                        callBack(100 * (i + 1) / j, String.Format("Loading schema of table {0}", currentTable));
 
                     TableStructure tableStructure = GetTableStructure(currentTable);
                     if (tableStructure != null)
@@ -195,11 +195,9 @@ namespace SqlServerCEDataReader
                     command.CommandText = "SELECT " + selectMethod + "(" + QuoteName(columnName) + ") FROM " + QuoteName(tableName);
 
                     object scanValue = command.ExecuteScalar();
-                    // An empty table returns DBNull, which is taken as 0. Example with step 1: a
-                    // MAX of 41 gives next value 42, and no rows give 0 + 1 = 1; with step -5 a
-                    // MIN of 95 gives 90.
-                    int nextAvailableValue = (scanValue.GetType() == typeof(DBNull)) ? 0 : Convert.ToInt32(scanValue);
-                    nextValue = (nextAvailableValue + step).ToString();
+                    // An empty table returns DBNull and starts at the seed. Example with step 1: a
+                    // MAX of 41 gives next value 42; with step -5 a MIN of 95 gives 90.
+                    nextValue = (scanValue.GetType() == typeof(DBNull)) ? Convert.ToString(row["AUTOINC_SEED"]) : (Convert.ToInt32(scanValue) + step).ToString();
                 }
 
                 object dbDesc = row["DESCRIPTION"];

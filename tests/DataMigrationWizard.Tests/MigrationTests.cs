@@ -154,11 +154,11 @@ namespace DataMigrationWizard.Tests
         public void UnknownSwitchOrMissingValueShowsUsage()
         {
             string unknown = Run("-silent", "-bogus", "-source", this.source, "-destination", this.destination);
-            string missing = Run("-codepage");
+            string missing = Run("-silent", "-source", this.source, "-destination", this.destination, "-codepage");
 
             Assert.StartsWith("Usage:", unknown);
-            Assert.False(File.Exists(this.destination));
             Assert.StartsWith("Usage:", missing);
+            Assert.False(File.Exists(this.destination));
         }
 
         [Fact]
