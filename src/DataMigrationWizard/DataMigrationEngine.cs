@@ -42,7 +42,7 @@ namespace DataMigrationWizard
     /// When false, CreateDatabase deletes the destination file before opening or creating it; when
     /// true, rows go into an existing file.
     /// </summary>
-    private bool   uppendData = false;
+    private bool   appendData = false;
     /// <summary>
     /// Checked between steps and after each progress update; once true, the run returns without its
     /// final status message.
@@ -61,7 +61,7 @@ namespace DataMigrationWizard
     /// </summary>
     public DataMigrationEngine(string sourceFile, string sourcePwd, int cypherType,
                                string destFile, string destFilePwd, int codePage, 
-                               bool useUnicode, bool uppendData)
+                               bool useUnicode, bool appendData)
     {
       this.sourceDbFileName   = sourceFile;
       this.sourceDbPassword   = sourcePwd;
@@ -70,7 +70,7 @@ namespace DataMigrationWizard
       this.destDbPassword     = destFilePwd;
       this.codePage           = codePage;
       this.useUnicode         = useUnicode;
-      this.uppendData         = uppendData;
+      this.appendData         = appendData;
       this.destDbLcid         = System.Globalization.CultureInfo.CurrentCulture.LCID;
       this.migrationType      = MigrationType.VistaDB;
     }
@@ -81,7 +81,7 @@ namespace DataMigrationWizard
     /// </summary>
     public DataMigrationEngine(string connectionString, string destinationFile, 
                                string destinationPwd, int codePage, 
-                               bool useUnicode, bool removeOleHeaders, MigrationType type, bool uppendData)
+                               bool useUnicode, bool removeOleHeaders, MigrationType type, bool appendData)
     {
       this.sourceDbConnectionString = connectionString;
       this.destDbFileName     = destinationFile;
@@ -89,7 +89,7 @@ namespace DataMigrationWizard
       this.codePage           = codePage;
       this.useUnicode         = useUnicode;
       this.removeOleHeaders   = removeOleHeaders;
-      this.uppendData         = uppendData;
+      this.appendData         = appendData;
       this.destDbLcid         = System.Globalization.CultureInfo.CurrentCulture.LCID;
       this.migrationType      = type;
     }
@@ -97,7 +97,7 @@ namespace DataMigrationWizard
     #region ctor
     public DataMigrationEngine(string sourceFile, string sourcePwd,
                                string destFile, string destFilePwd, int codePage,
-                               bool useUnicode, bool uppendData)
+                               bool useUnicode, bool appendData)
     {
       this.sourceDbFileName = sourceFile;
       this.sourceDbPassword = sourcePwd;
@@ -106,7 +106,7 @@ namespace DataMigrationWizard
       this.codePage = codePage;
       this.destDbLcid = System.Globalization.CultureInfo.CurrentCulture.LCID;
       this.useUnicode    = useUnicode;
-      this.uppendData    = uppendData;
+      this.appendData    = appendData;
       this.migrationType = MigrationType.SqlServerCe;
     }
     #endregion
@@ -115,9 +115,9 @@ namespace DataMigrationWizard
     /// Forwards a VistaDB operation status to callBack with the operation as its integer code;
     /// callBack is invoked without a null check, so it must be set first.
     /// </summary>
-    private void OperationCallback(IVistaDBOperationCallbackStatus operationCallback)
+    private void OperationCallback(IVistaDBOperationCallbackStatus status)
     {
-      this.callBack.Invoke((int)operationCallback.Operation, operationCallback.Message);
+      this.callBack.Invoke((int)status.Operation, status.Message);
     }
     #endregion
     /// <summary>
@@ -177,7 +177,7 @@ namespace DataMigrationWizard
     }
     #endregion   
     
-    #region OnCalback
+    #region OnCallback
     /// <summary>
     /// Invokes callBack only when one is set, unlike OperationCallback.
     /// </summary>
@@ -675,7 +675,7 @@ namespace DataMigrationWizard
           {
             conn.Open();
             // With no checked view created the summary is 'Views not created.'
-            bool hasRrrors = false;
+            bool hasErrors = false;
             bool hasSuccess = false;
             for (int i = 0; i < views.Count; i++)
             {
@@ -698,11 +698,11 @@ namespace DataMigrationWizard
                   // Only VistaDBException is reported per view; other exceptions, including a
                   // failed open, end the view step and are reported by the outer catch.
                   addMessage(exc.Message);
-                  hasRrrors = true;
+                  hasErrors = true;
                 }
               }
             }
-            if (hasRrrors || !hasSuccess)
+            if (hasErrors || !hasSuccess)
             {
               if (hasSuccess)
               {
@@ -735,7 +735,7 @@ namespace DataMigrationWizard
     {
       VistaDBEngine engine = VistaDBEngine.Connections;
       IVistaDBDDA API = engine.OpenDDA();
-      if (!this.uppendData)
+      if (!this.appendData)
       {
         System.IO.File.Delete(this.destDbFileName);
       }

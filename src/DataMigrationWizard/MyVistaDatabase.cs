@@ -11,7 +11,7 @@ namespace DataMigrationWizard
 	public delegate void ProgressStatusDelegate(string s);
 	public delegate void ProgressBarDelegate(int percents);
 	public delegate void AddMessageDelegate(string s);
-	public delegate void ThreadCallBack(int process, string text);
+	public delegate void ThreadCallBack(int progress, string text);
 
 	internal enum ThreadTask
 	{
