@@ -64,7 +64,7 @@ namespace SQLDataReader
 		}
         #endregion
 
-        #region IDataItemReader Member
+        #region Table procedures
 
       
 		/// <summary>
@@ -182,7 +182,7 @@ namespace SQLDataReader
         /// extended property as the caption. Needs the connection that GetForeignKeyStructure
         /// leaves open; returns null on any error.
         /// </summary>
-        ConstraintStructure[] GetConstraintsStucture(string tblName, string schemaName)
+        ConstraintStructure[] GetConstraintsStructure(string tblName, string schemaName)
 		{
 			try
 			{
@@ -336,7 +336,7 @@ namespace SQLDataReader
         /// Uses the numbered procedure sp_foreign_keys_rowset;2, whose table parameter has a
         /// different name when the server's major version is 09 or 10. Rows are grouped by FK_NAME
         /// as in GetIndexesStructure, with FK columns joined by ';'. The connection stays open for
-        /// GetConstraintsStucture and the description query. Returns null on any error.
+        /// GetConstraintsStructure and the description query. Returns null on any error.
         /// </summary>
         ForeignKeyStructure[] GetForeignKeyStructure(string tableName, string schemaName)
 		{
@@ -372,7 +372,7 @@ namespace SQLDataReader
 					string relation    = ownerTable + '.' + Convert.ToString(row["PK_TABLE_NAME"]);
 					// we take column names 
 					string table_cols  = Convert.ToString(row["FK_COLUMN_NAME"]);
-					string parent_cols = string.Empty;
+					string description = string.Empty;
 					
 					string updateRule  = Convert.ToString(row["UPDATE_RULE"]);
 					string deleteRule  = Convert.ToString(row["DELETE_RULE"]);
@@ -404,7 +404,7 @@ namespace SQLDataReader
 					object obj = comm.ExecuteScalar();
 					
 					if (obj != null) 
-						parent_cols = obj.ToString();
+						description = obj.ToString();
 
 					dt.Rows.RemoveAt(0);
 					// check teh same constraint names
@@ -422,7 +422,7 @@ namespace SQLDataReader
 							j++;
 					}
 					ForeignKeyStructure fk = new ForeignKeyStructure(constraint,relation,
-						table_cols,parent_cols,onUpdate,onDelete);
+						table_cols,description,onUpdate,onDelete);
 					arKeys.Add(fk);
 				
 				}
@@ -447,7 +447,7 @@ namespace SQLDataReader
 			ColumnStructure[] columns = GetColumnsStructure(tableName, schemaName);
 			IndexStructure[] indexes = GetIndexesStructure(tableName, schemaName);
 			ForeignKeyStructure[] relations = GetForeignKeyStructure(tableName, schemaName);
-			ConstraintStructure[] constraints = GetConstraintsStucture(tableName, schemaName);
+			ConstraintStructure[] constraints = GetConstraintsStructure(tableName, schemaName);
 			
 			string description = string.Empty;
 			// With NULL at the column level, the lookup targets the table itself.

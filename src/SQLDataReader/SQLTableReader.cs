@@ -30,7 +30,7 @@ namespace SQLDataReader
 
         #endregion
 
-        #region IDataItemReader Member
+        #region IMigrationTableReader Members
 		
         /// <summary>
         /// Returns null once the reader has no rows left. Reader field i is matched to

@@ -40,15 +40,15 @@ namespace SqlServerCEDataReader
         public SqlCEReader(string sourceDatabase, string sourcePassword, ThreadCallBack callBack)
         {
             this.callBack = callBack;
-            StringBuilder ConnStr = new StringBuilder("Data Source = ");
-            ConnStr.Append(sourceDatabase);
+            StringBuilder connStr = new StringBuilder("Data Source = ");
+            connStr.Append(sourceDatabase);
             if (!String.IsNullOrEmpty(sourcePassword))
             {
-                ConnStr.Append(';');
-                ConnStr.Append("Password = ");
-                ConnStr.Append(sourcePassword);
+                connStr.Append(';');
+                connStr.Append("Password = ");
+                connStr.Append(sourcePassword);
             }
-            connection = new SqlCeConnection(ConnStr.ToString());
+            connection = new SqlCeConnection(connStr.ToString());
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace SqlServerCEDataReader
             ColumnStructure[] columns = GetColumnsStructure(tableName);
             IndexStructure[] indexes = GetIndexesStructure(tableName);
             ForeignKeyStructure[] foreignKeys = GetForeignKeyStructure(tableName);
-            ConstraintStructure[] constraints = GetConstraintsStucture(tableName);
+            ConstraintStructure[] constraints = GetConstraintsStructure(tableName);
 
             TableStructure tableStructure = new TableStructure(columns, indexes, foreignKeys, constraints, tableName, String.Empty);
 
@@ -305,7 +305,7 @@ namespace SqlServerCEDataReader
             ArrayList arrayList;
             SqlCeCommand command;
             SqlCeParameter param;
-            DataTable indexTable;
+            DataTable constraintTable;
             SqlCeDataAdapter adapter;
 
             try
@@ -318,11 +318,11 @@ namespace SqlServerCEDataReader
                 param = new SqlCeParameter("p1", tableName);
                 command.Parameters.Add(param);
 
-                indexTable = new DataTable();
+                constraintTable = new DataTable();
                 adapter = new SqlCeDataAdapter(command);
-                adapter.Fill(indexTable);
+                adapter.Fill(constraintTable);
 
-                foreach (DataRow row in indexTable.Rows)
+                foreach (DataRow row in constraintTable.Rows)
                 {
                     string constrName = Convert.ToString(row["CONSTRAINT_NAME"]);
                     string constrDesc = Convert.ToString(row["DESCRIPTION"]);
@@ -394,7 +394,7 @@ namespace SqlServerCEDataReader
             }
         }
 
-        private ConstraintStructure[] GetConstraintsStucture(string tableName)
+        private ConstraintStructure[] GetConstraintsStructure(string tableName)
         {
             //SQL Server Compact Edition doesn't supports Constraints
             return new ConstraintStructure[0];

@@ -6,7 +6,7 @@ namespace VistaDBStructure
 {
     public interface IMigrationTableReader
     {
-        object[] GetRecord(TableStructure str);
+        object[] GetRecord(TableStructure tblStruct);
         void Close();
     }
 
