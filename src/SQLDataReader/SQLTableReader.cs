@@ -88,8 +88,6 @@ namespace SQLDataReader
 				}
 				
 				// check for known OLE images
-				byte[] checkBlob = new byte[19];
-				System.Array.Copy(blob,checkBlob,19);
 				byte[] offsetBlob = new byte[4];
 				System.Array.Copy(blob,4,offsetBlob,0,4);
 				// The window start is the little-endian integer at offset 4, plus one; bytes 20, 0,

@@ -201,7 +201,7 @@ namespace SqlServerCEDataReader
                 }
 
                 object dbDesc = row["DESCRIPTION"];
-                if (dbDesc != typeof(DBNull))
+                if (dbDesc != DBNull.Value)
                     desc = dbDesc.ToString();
 
                 // A missing maximum length becomes 0 and a missing default becomes null; the

@@ -116,7 +116,7 @@ namespace VistaDBStructure
             for (int i = 0; i < numChars; i++)
             {
                 char c = inputString[i];
-                int iChar = (int)c;
+                int iChar = c;
 
                 if (iChar < 21)
                 {
