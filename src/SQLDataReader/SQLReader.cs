@@ -14,6 +14,7 @@ using System.Data.SqlClient;
 
 using System.Collections;
 
+using VistaDB;
 using VistaDBStructure;
 using DataMigrationWizard;
 
@@ -376,21 +377,21 @@ namespace SQLDataReader
 					
 					string updateRule  = Convert.ToString(row["UPDATE_RULE"]);
 					string deleteRule  = Convert.ToString(row["DELETE_RULE"]);
-					int    onUpdate    = 0;
-					int    onDelete    = 0;
-					// CASCADE maps to 1, SET NULL to 2 and SET DEFAULT to 3; NO ACTION and any
-					// other text stay 0.
+					int    onUpdate    = (int)VistaDBReferentialIntegrity.None;
+					int    onDelete    = (int)VistaDBReferentialIntegrity.None;
+					// Rule text maps to the VistaDBReferentialIntegrity code of that name; NO ACTION
+					// and any other text stay None.
 					switch(updateRule)
 					{
-						case "CASCADE"    : onUpdate = 1; break;
-						case "SET NULL"   : onUpdate = 2; break;
-						case "SET DEFAULT": onUpdate = 3; break;
+						case "CASCADE"    : onUpdate = (int)VistaDBReferentialIntegrity.Cascade; break;
+						case "SET NULL"   : onUpdate = (int)VistaDBReferentialIntegrity.SetNull; break;
+						case "SET DEFAULT": onUpdate = (int)VistaDBReferentialIntegrity.SetDefault; break;
 					}
 					switch(deleteRule)
 					{
-						case "CASCADE"    : onDelete = 1; break;
-						case "SET NULL"   : onDelete = 2; break;
-						case "SET DEFAULT": onDelete = 3; break;
+						case "CASCADE"    : onDelete = (int)VistaDBReferentialIntegrity.Cascade; break;
+						case "SET NULL"   : onDelete = (int)VistaDBReferentialIntegrity.SetNull; break;
+						case "SET DEFAULT": onDelete = (int)VistaDBReferentialIntegrity.SetDefault; break;
 					}
 
 					// check this constaint for extended properties

@@ -17,6 +17,7 @@ using VistaDBStructure;
 using SQLDataReader;
 using DataMigrationWizard;
 using System.Globalization;
+using VistaDB;
 
 namespace SqlServerCEDataReader
 {
@@ -349,37 +350,37 @@ namespace SqlServerCEDataReader
                     string updRule = Convert.ToString(row["UPDATE_RULE"]);
                     string delRule = Convert.ToString(row["DELETE_RULE"]);
 
-                    // Rule text maps to CASCADE 1, SET NULL 2 and SET DEFAULT 3; any other text,
-                    // such as NO ACTION, stays 0. The delete rule below uses the same codes.
-                    int updateRule = 0;
+                    // Rule text maps to the VistaDBReferentialIntegrity code of that name; any other
+                    // text, such as NO ACTION, stays None. The delete rule below uses the same codes.
+                    int updateRule = (int)VistaDBReferentialIntegrity.None;
                     switch (updRule)
                     {
                         case "CASCADE":
-                            updateRule = 1;
+                            updateRule = (int)VistaDBReferentialIntegrity.Cascade;
                             break;
 
                         case "SET NULL":
-                            updateRule = 2;
+                            updateRule = (int)VistaDBReferentialIntegrity.SetNull;
                             break;
 
                         case "SET DEFAULT":
-                            updateRule = 3;
+                            updateRule = (int)VistaDBReferentialIntegrity.SetDefault;
                             break;
                     }
 
-                    int deleteRule = 0;
+                    int deleteRule = (int)VistaDBReferentialIntegrity.None;
                     switch (delRule)
                     {
                         case "CASCADE":
-                            deleteRule = 1;
+                            deleteRule = (int)VistaDBReferentialIntegrity.Cascade;
                             break;
 
                         case "SET NULL":
-                            deleteRule = 2;
+                            deleteRule = (int)VistaDBReferentialIntegrity.SetNull;
                             break;
 
                         case "SET DEFAULT":
-                            deleteRule = 3;
+                            deleteRule = (int)VistaDBReferentialIntegrity.SetDefault;
                             break;
                     }
 
