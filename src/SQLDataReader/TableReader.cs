@@ -1,6 +1,0 @@
-using System.Data.SqlClient;
-using System.Data.OleDb;
-
-namespace SQLDataReader
-{
-}
