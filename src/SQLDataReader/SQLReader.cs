@@ -368,9 +368,9 @@ namespace SQLDataReader
 				{
 					DataRow row		   = dt.Rows[0];
 					string constraint  = Convert.ToString(row["FK_NAME"]);
-					string ownerTable  = Convert.ToString(row["PK_TABLE_SCHEMA"]);
+					string pkSchema    = Convert.ToString(row["PK_TABLE_SCHEMA"]);
 
-					string relation    = ownerTable + '.' + Convert.ToString(row["PK_TABLE_NAME"]);
+					string pkTable     = pkSchema + '.' + Convert.ToString(row["PK_TABLE_NAME"]);
 					// we take column names 
 					string table_cols  = Convert.ToString(row["FK_COLUMN_NAME"]);
 					string description = string.Empty;
@@ -422,7 +422,7 @@ namespace SQLDataReader
 						else
 							j++;
 					}
-					ForeignKeyStructure fk = new ForeignKeyStructure(constraint,relation,
+					ForeignKeyStructure fk = new ForeignKeyStructure(constraint,pkTable,
 						table_cols,description,onUpdate,onDelete);
 					arKeys.Add(fk);
 				
@@ -475,7 +475,7 @@ namespace SQLDataReader
 			DatabaseStructure database = null; 
 			SqlDataReader dataReader = null;
 			ArrayList tabs	= new ArrayList();
-			ArrayList vTabs	= new ArrayList();
+			ArrayList tableStructures = new ArrayList();
 			ArrayList owners= new ArrayList();
 			ArrayList views	= new ArrayList();
 
@@ -565,10 +565,10 @@ namespace SQLDataReader
 					
 					TableStructure  tab = GetTableStructure(tableName, owner);
 					if (tab != null)
-						vTabs.Add(tab);
+						tableStructures.Add(tab);
 				}
 				// The LCID comes from the running process's current culture, not from the server.
-				database = new DatabaseStructure((TableStructure[])vTabs.ToArray(typeof(TableStructure)),
+				database = new DatabaseStructure((TableStructure[])tableStructures.ToArray(typeof(TableStructure)),
 					(ViewStructure[])views.ToArray(typeof(ViewStructure)),System.Globalization.CultureInfo.CurrentCulture.LCID,false,
 					description,0);
 			}

@@ -102,10 +102,10 @@ namespace VistaDBStructure
             if (inputString == null) return null;
             StringBuilder result = new StringBuilder();
 
-            // newLine stays true until the first character is written, so the opening quote goes
+            // atStart stays true until the first character is written, so the opening quote goes
             // before the first ordinary character. charExp records that the last output was an
             // NChar call and that no quoted run is open.
-            bool newLine = true;
+            bool atStart = true;
             bool charExp = false;
             int numChars = inputString.Length;
 
@@ -133,7 +133,7 @@ namespace VistaDBStructure
                     result.Append(iChar);
                     result.Append(CloseBracket);
                     charExp = true;
-                    newLine = false;
+                    atStart = false;
                     continue;
                 }
                 // Returning to ordinary text after an NChar call opens a new quoted run with +'.
@@ -142,7 +142,7 @@ namespace VistaDBStructure
                     result.Append(Plus);
                     result.Append(SingleQuote);
                 }
-                if (newLine)
+                if (atStart)
                     result.Append(SingleQuote);
 
                 if (c == SingleQuote)
@@ -150,7 +150,7 @@ namespace VistaDBStructure
 
                 result.Append(c);
 
-                newLine = false;
+                atStart = false;
                 charExp = false;
             }
             // Closes only a run that is open; a string ending in a control character ends with the
